@@ -1,0 +1,6 @@
+namespace Core.RabbitMQBus.EventBus
+{
+    public class ISerializer
+    {
+    }
+}
