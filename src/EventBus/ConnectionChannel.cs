@@ -80,7 +80,8 @@ namespace Core.RabbitMQBus.EventBus
         }
         /// <summary>
         /// Blocked, callback-exception and shutdown events all call TryConnection, which returns at
-        /// once while the connection is still open.
+        /// once while the connection is still open. A shutdown that the program asked for, such as
+        /// Dispose, is not reconnected.
         /// </summary>
         private void Connection_ConnectionBlocked(object sender, global::RabbitMQ.Client.Events.ConnectionBlockedEventArgs e)
         {
@@ -93,7 +94,8 @@ namespace Core.RabbitMQBus.EventBus
 
         private void Connection_ConnectionShutdown(object sender, ShutdownEventArgs e)
         {
-            TryConnection();
+            if (e.Initiator != ShutdownInitiator.Application)
+                TryConnection();
         }
 
         public void Dispose()
