@@ -1,65 +1,53 @@
 using System;
 using System.Threading.Tasks;
-using Core.RabbitMQBus.Common;
 using Core.RabbitMQBus.EventBus;
-using Core.RabbitMQBus.Extensions;
-using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Core.RabbitMQBus.Tests
 {
-    public class Note
-    {
-        public string Text { get; set; }
-    }
-
-    public interface INoteService
-    {
-        Task<ExecuteMethodResult> Received(Note note);
-    }
-
-    public class NoteService : INoteService, ISubscribe
-    {
-        public static readonly TaskCompletionSource<Note> Got = new TaskCompletionSource<Note>();
-
-        [Subscribe("tests.note")]
-        public Task<ExecuteMethodResult> Received(Note note)
-        {
-            Got.TrySetResult(note);
-            return Task.FromResult(new ExecuteMethodResult { IsSucceed = true });
-        }
-    }
-
     public class SubscribeTests
     {
-        public static ServiceCollection Services()
-        {
-            var services = new ServiceCollection();
-            services.AddLogging();
-            services.RegisterRabbitMQ(o =>
-            {
-                o.HostName = "localhost";
-                o.Port = 5672;
-                o.UserName = "guest";
-                o.Password = "guest";
-                o.VirtualHost = "/";
-                o.ExchangeName = "core.rabbitmqbus.tests";
-            });
-            return services;
-        }
-
         [Fact]
-        public async Task PublishedObjectReachesSubscribeMethod()
+        public async Task PublishedObjectReachesSubscribeMethodOnceAndIsAcked()
         {
-            var services = Services();
-            services.AddSingleton<INoteService, NoteService>();
-            var publisher = services.BuildServiceProvider().GetRequiredService<IRabbitMqPublisher>();
-            services.RabbitMQRegisterSubscriber("Core.RabbitMQBus.Tests", "Service");
-
-            publisher.Publish("tests.note", new Note { Text = "hello" });
+            TestBus.Publisher.Publish("tests.note", new Note { Text = "hello" });
 
             var got = await NoteService.Got.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal("hello", got.Text);
+            Assert.Equal(0, TestBus.Poll(() => TestBus.MessagesOn("tests.note"), n => n == 0));
+            Assert.Equal(1, NoteService.Calls);
+        }
+
+        [Fact]
+        public async Task FailedHandlerIsLoggedAndRedelivered()
+        {
+            TestBus.Publisher.Publish("tests.failing", new Note { Text = "again" });
+
+            var got = await FailingService.Redelivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal("again", got.Text);
+            Assert.Contains(("订阅执行异常", "first try fails"), TestBus.Log.Entries);
+        }
+
+        [Fact]
+        public async Task ControllerSubscribeMethodReachesThatController()
+        {
+            TestBus.Publisher.Publish("tests.controller", new Note { Text = "to controller" });
+
+            var got = await NoteController.Got.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Same(RegisterSubscriberCache.GetSubscriberMethod("tests.controller").SubscriberService, got);
+        }
+
+        [Fact]
+        public void RegisterSubscriberCachesServiceMethodAndParameterType()
+        {
+            _ = TestBus.Provider;
+            var method = RegisterSubscriberCache.GetSubscriberMethod("tests.note");
+
+            Assert.IsType<NoteService>(method.SubscriberService);
+            Assert.Equal(typeof(NoteService).GetMethod("Received"), method.MethodInfo);
+            Assert.Equal(typeof(Note), method.MethodParameterType);
+            Assert.Throws<ArgumentNullException>(() => TestBus.Services().RabbitMQRegisterSubscriber("", "Service"));
+            Assert.Throws<DllNotFoundException>(() => TestBus.Services().RabbitMQRegisterSubscriber("No.Such.Assembly", "Service"));
         }
     }
 }
