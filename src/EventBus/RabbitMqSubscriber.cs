@@ -3,6 +3,7 @@ using Core.RabbitMQBus.Log;
 using Microsoft.Extensions.Logging;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Events;
+using System;
 using System.Threading.Tasks;
 
 namespace Core.RabbitMQBus.EventBus
@@ -56,21 +57,30 @@ namespace Core.RabbitMQBus.EventBus
                 var messageStr = System.Text.Encoding.Default.GetString(message);
                 // Routing key equals the queue name here, so handlers are registered per queue
                 // name.
-                var methodInfo = RegisterSubscriberCache.GetSubscriberMethod(ea.RoutingKey);
-                var methodParameterInstance = SwifterJsonSerializer.DeserializeObject(messageStr, methodInfo.MethodParameterType);
-                // The handler must return Task<ExecuteMethodResult>. Reading .Result blocks the
-                // consumer thread until it finishes. If the handler throws, the message is neither
-                // acked nor nacked.
-                var task = (Task<ExecuteMethodResult>)methodInfo.MethodInfo.Invoke(methodInfo.SubscriberService, new[] { methodParameterInstance });
-                if ((bool)task.Result.IsSucceed)
+                try
                 {
-                    channel.BasicAck(deliveryTag: ea.DeliveryTag, multiple: false);
+                    var methodInfo = RegisterSubscriberCache.GetSubscriberMethod(ea.RoutingKey);
+                    var methodParameterInstance = SwifterJsonSerializer.DeserializeObject(messageStr, methodInfo.MethodParameterType);
+                    // The handler must return Task<ExecuteMethodResult>. Reading .Result blocks the
+                    // consumer thread until it finishes.
+                    var task = (Task<ExecuteMethodResult>)methodInfo.MethodInfo.Invoke(methodInfo.SubscriberService, new[] { methodParameterInstance });
+                    if ((bool)task.Result.IsSucceed)
+                    {
+                        channel.BasicAck(deliveryTag: ea.DeliveryTag, multiple: false);
+                    }
+                    else
+                    {
+                        _loggerHelper.LogInfo("订阅执行异常", task.Result.Message?.ToString());
+                        // Requeue is true, so a failing message goes back to the queue and can be
+                        // redelivered repeatedly.
+                        channel.BasicNack(ea.DeliveryTag, false, true);
+                    }
                 }
-                else
+                catch (Exception ex)
                 {
-                    _loggerHelper.LogInfo("订阅执行异常", task.Result.Message?.ToString());
-                    // Requeue is true, so a failing message goes back to the queue and can be
-                    // redelivered repeatedly.
+                    // A handler that throws, or a body that does not deserialize, is logged and
+                    // nacked like a failed result, so the message goes back to the queue.
+                    _loggerHelper.LogInfo("订阅执行异常", ex.GetBaseException().Message);
                     channel.BasicNack(ea.DeliveryTag, false, true);
                 }
             };

@@ -19,13 +19,14 @@ namespace Core.RabbitMQBus.Tests
         }
 
         [Fact]
-        public async Task FailedHandlerIsLoggedAndRedelivered()
+        public async Task FailedOrThrowingHandlerIsLoggedAndRedelivered()
         {
             TestBus.Publisher.Publish("tests.failing", new Note { Text = "again" });
 
             var got = await FailingService.Redelivered.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal("again", got.Text);
             Assert.Contains(("订阅执行异常", "first try fails"), TestBus.Log.Entries);
+            Assert.Contains(("订阅执行异常", "second try throws"), TestBus.Log.Entries);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Core.RabbitMQBus.Common;
@@ -40,7 +41,7 @@ namespace Core.RabbitMQBus.Tests
     }
 
     /// <summary>
-    /// Fails its first delivery and takes the redelivered one.
+    /// Fails its first delivery, throws on the second and takes the third.
     /// </summary>
     public class FailingService : IFailingService, ISubscribe
     {
@@ -50,9 +51,14 @@ namespace Core.RabbitMQBus.Tests
         [Subscribe("tests.failing")]
         public Task<ExecuteMethodResult> Received(Note note)
         {
-            if (Interlocked.Increment(ref _calls) == 1)
+            var call = Interlocked.Increment(ref _calls);
+            if (call == 1)
             {
                 return Task.FromResult(new ExecuteMethodResult { IsSucceed = false, Message = "first try fails" });
+            }
+            if (call == 2)
+            {
+                throw new InvalidOperationException("second try throws");
             }
             Redelivered.TrySetResult(note);
             return Task.FromResult(new ExecuteMethodResult { IsSucceed = true });
