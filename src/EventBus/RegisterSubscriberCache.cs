@@ -55,8 +55,10 @@ namespace Core.RabbitMQBus.EventBus
             foreach (var type in subscriberList)
             {
                 // The service is resolved through the first interface whose name ends with the
-                // given suffix, and null is passed to GetService when none matches.
+                // given suffix, and a class with no such interface is skipped.
                 var imp = type.GetInterfaces().FirstOrDefault(e => e.Name.EndsWith(subscribeClassEndsWithName));
+                if (imp == null)
+                    continue;
                 var subscriberService = servicecollectionBuild.GetService(imp);
 
 

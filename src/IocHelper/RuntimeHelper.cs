@@ -39,9 +39,8 @@ namespace Core.RabbitMQBus.IocHelper
 
         public static Assembly GetAssembly(string assemblyName)
         {
-            // Matches a substring of the full name, so the first assembly whose name merely
-            // contains the text wins. Returns null when none matches.
-            return GetAllAssemblies().FirstOrDefault(assembly => assembly.FullName.Contains(assemblyName));
+            // Matches the simple name exactly. Returns null when none matches.
+            return GetAllAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == assemblyName);
         }
 
         public static IList<Type> GetAllTypes()

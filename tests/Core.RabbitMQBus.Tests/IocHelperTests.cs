@@ -14,7 +14,7 @@ namespace Core.RabbitMQBus.Tests
             Assert.Contains("Core.RabbitMQBus", names);
             Assert.Contains("Core.RabbitMQBus.Tests", names);
             Assert.DoesNotContain("RabbitMQ.Client", names);
-            Assert.Equal(typeof(IocHelperTests).Assembly, RuntimeHelper.GetAssembly("RabbitMQBus.Tests"));
+            Assert.Equal(typeof(IocHelperTests).Assembly, RuntimeHelper.GetAssembly("Core.RabbitMQBus.Tests"));
             Assert.Contains(typeof(RuntimeHelper), RuntimeHelper.GetTypesByAssembly("Core.RabbitMQBus"));
             Assert.Equal(typeof(NoteService), RuntimeHelper.GetImplementType("NoteService", typeof(INoteService)));
             Assert.Null(RuntimeHelper.GetImplementType("BaseNoteService", typeof(INoteService)));
