@@ -53,8 +53,7 @@ namespace Core.RabbitMQBus.EventBus
 
             consumer.Received += (model, ea) =>
             {
-                var message = ea.Body;
-                var messageStr = System.Text.Encoding.Default.GetString(message);
+                var messageStr = System.Text.Encoding.Default.GetString(ea.Body);
                 // Routing key equals the queue name here, so handlers are registered per queue
                 // name.
                 try
@@ -64,13 +63,13 @@ namespace Core.RabbitMQBus.EventBus
                     // The handler must return Task<ExecuteMethodResult>. Reading .Result blocks the
                     // consumer thread until it finishes.
                     var task = (Task<ExecuteMethodResult>)methodInfo.MethodInfo.Invoke(methodInfo.SubscriberService, new[] { methodParameterInstance });
-                    if ((bool)task.Result.IsSucceed)
+                    if (task.Result.IsSucceed)
                     {
                         channel.BasicAck(deliveryTag: ea.DeliveryTag, multiple: false);
                     }
                     else
                     {
-                        _loggerHelper.LogInfo("订阅执行异常", task.Result.Message?.ToString());
+                        _loggerHelper.LogInfo("订阅执行异常", task.Result.Message);
                         // Requeue is true, so a failing message goes back to the queue and can be
                         // redelivered repeatedly.
                         channel.BasicNack(ea.DeliveryTag, false, true);

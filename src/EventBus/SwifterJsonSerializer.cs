@@ -9,8 +9,7 @@ namespace Core.RabbitMQBus.EventBus
         public static string SerializeObject(object value)
         {
             // Produces the JSON text used as a message body.
-            string compactedString = JsonFormatter.SerializeObject(value);
-            return compactedString;
+            return JsonFormatter.SerializeObject(value);
         }
         public static byte[] SerializeObjectToByte(object value)
         {
@@ -29,8 +28,7 @@ namespace Core.RabbitMQBus.EventBus
         {
             // The target type is given at runtime, from the cached MethodParameterType of the
             // handler.
-            var obj = JsonFormatter.DeserializeObject(value, type);
-            return obj;
+            return JsonFormatter.DeserializeObject(value, type);
         }
     }
 }
