@@ -68,15 +68,15 @@ namespace Core.RabbitMQBus.EventBus
                     var subscriberMethod = new SubscriberServiceMethodInfo();
                     subscriberMethod.SubscriberService = subscriberService;
 
-                    SubscribeAttribute atttibuteQueue = methodInfo.GetCustomAttribute(typeof(SubscribeAttribute)) as SubscribeAttribute;
-                    if (atttibuteQueue != null)
+                    SubscribeAttribute attributeQueue = methodInfo.GetCustomAttribute(typeof(SubscribeAttribute)) as SubscribeAttribute;
+                    if (attributeQueue != null)
                     {
                         // Only the first parameter is recorded, and a parameterless method stores
                         // a null type.
                         var parameterinfo = methodInfo.GetParameters().FirstOrDefault();
                         var parametertype = parameterinfo == null ? null : parameterinfo.ParameterType;
 
-                        var queueName = atttibuteQueue.QueueName;
+                        var queueName = attributeQueue.QueueName;
 
                         subscriberMethod.MethodInfo = methodInfo;
                         subscriberMethod.MethodParameterType = parametertype;
@@ -129,13 +129,13 @@ namespace Core.RabbitMQBus.EventBus
                     var subscriberMethod = new SubscriberServiceMethodInfo();
                     subscriberMethod.SubscriberService = subscriberService;
 
-                    SubscribeAttribute atttibuteQueue = methodInfo.GetCustomAttribute(typeof(SubscribeAttribute)) as SubscribeAttribute;
-                    if (atttibuteQueue != null)
+                    SubscribeAttribute attributeQueue = methodInfo.GetCustomAttribute(typeof(SubscribeAttribute)) as SubscribeAttribute;
+                    if (attributeQueue != null)
                     {
                         var parameterinfo = methodInfo.GetParameters().FirstOrDefault();
                         var parametertype = parameterinfo == null ? null : parameterinfo.ParameterType;
 
-                        var queueName = atttibuteQueue.QueueName;
+                        var queueName = attributeQueue.QueueName;
 
                         subscriberMethod.MethodInfo = methodInfo;
                         subscriberMethod.MethodParameterType = parametertype;
