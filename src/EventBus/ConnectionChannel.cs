@@ -83,11 +83,11 @@ namespace Core.RabbitMQBus.EventBus
         /// once while the connection is still open. A shutdown that the program asked for, such as
         /// Dispose, is not reconnected.
         /// </summary>
-        private void Connection_ConnectionBlocked(object sender, global::RabbitMQ.Client.Events.ConnectionBlockedEventArgs e)
+        private void Connection_ConnectionBlocked(object sender, ConnectionBlockedEventArgs e)
         {
             TryConnection();
         }
-        private void Connection_CallbackException(object sender, global::RabbitMQ.Client.Events.CallbackExceptionEventArgs e)
+        private void Connection_CallbackException(object sender, CallbackExceptionEventArgs e)
         {
             TryConnection();
         }
